@@ -1,0 +1,6 @@
+namespace GALREVAN.Framework.Cache.Configs
+{
+    public class CacheSettings
+    {
+    }
+}
