@@ -23,3 +23,4 @@ Console.WriteLine($"GetOrCreate example:c -> {await cache.GetOrCreate("example:c
 await cache.Remove("example:a");
 Console.WriteLine($"Remove example:a; Get example:a -> {await cache.Get<string>("example:a") ?? "(none)"}");
 Console.WriteLine($"RemoveAllAsync [example:b] -> {await cache.RemoveAllAsync(new[] { "example:b" })}");
+Console.WriteLine($"RemoveByPrefixAsync example: -> {await cache.RemoveByPrefixAsync("example:")}");

@@ -99,7 +99,7 @@ namespace GALREVAN.Framework.Cache.Redis
             int removed = 0;
             foreach (var endPoint in connect.GetEndPoints())
             {
-                var server = connect.GetServer(_redisCacheSettings.Host, _redisCacheSettings.Port);
+                var server = connect.GetServer(endPoint);
                 // Keys matches by pattern page by page, 250 per round trip, and ToArray loads
                 // every match before deleting.
                 var keys = server.Keys(-1, prefix + "*", pageSize: 250).ToArray();

@@ -123,5 +123,14 @@ namespace RedisCache.Tests
             Assert.Equal(0, Redis.KeyExists(new RedisKey[] { k + "1", k + "2" }));
             Assert.Equal(0, await cache.RemoveAllAsync(null));
         }
+
+        [Fact]
+        public async Task RemoveByPrefixAsync_RemovesOnlyTheKeysUnderThePrefix()
+        {
+            foreach (var key in new[] { k + "p:1", k + "p:2", k + "other" })
+                await cache.Set(key, 1);
+            Assert.Equal(2, await cache.RemoveByPrefixAsync(k + "p:"));
+            Assert.Equal(1, Redis.KeyExists(new RedisKey[] { k + "p:1", k + "p:2", k + "other" }));
+        }
     }
 }
