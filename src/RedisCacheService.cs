@@ -52,9 +52,9 @@ namespace GALREVAN.Framework.Cache.Redis
         public virtual async Task<TItem> GetOrCreate<TItem>(string key, Func<Task<TItem>> createEntry, int cacheSlidingExpiration, int cacheAbsoluteExpiration)
         {
             var cacheEntry = await Get<TItem>(key);
-            // For value types default(TItem) is not null, so a miss still goes on to the locked
-            // path.
-            if (cacheEntry != null)
+            // A miss is the type's default value (null, or 0 for an int), and it goes on to the
+            // locked path; a stored default value counts as a miss too.
+            if (!EqualityComparer<TItem>.Default.Equals(cacheEntry, default))
                 return cacheEntry;
             //Define Locker
             SemaphoreSlim mylock = _locks.GetOrAdd(key, k => new SemaphoreSlim(1, 1));
@@ -66,7 +66,7 @@ namespace GALREVAN.Framework.Cache.Redis
             {
                 //Get after get lock
                 cacheEntry = await Get<TItem>(key);
-                if (cacheEntry != null)
+                if (!EqualityComparer<TItem>.Default.Equals(cacheEntry, default))
                     return cacheEntry;
 
                 cacheEntry = await createEntry();

@@ -86,6 +86,15 @@ namespace RedisCache.Tests
         }
 
         [Fact]
+        public async Task GetOrCreate_OfValueType_CallsFactoryOnMissAndStoresResult()
+        {
+            var calls = 0;
+            Assert.Equal(42, await cache.GetOrCreate(k + "n", () => { calls++; return Task.FromResult(42); }));
+            Assert.Equal(1, calls);
+            Assert.Equal(42, await cache.Get<int>(k + "n"));
+        }
+
+        [Fact]
         public async Task GetOrCreate_DoesNotStoreNullResult()
         {
             Assert.Null(await cache.GetOrCreate(k + "null", () => Task.FromResult<Item>(null)));
