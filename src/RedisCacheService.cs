@@ -94,8 +94,8 @@ namespace GALREVAN.Framework.Cache.Redis
         public virtual async Task<int> RemoveByPrefixAsync(string prefix)
         {
             // Opens a separate connection on each call, apart from the one IDistributedCache uses;
-            // it is not disposed here.
-            var connect = ConnectionMultiplexer.Connect(_redisCacheSettings.Host + ":" + _redisCacheSettings.Port);
+            // it is disposed when the call returns.
+            using var connect = ConnectionMultiplexer.Connect(_redisCacheSettings.Host + ":" + _redisCacheSettings.Port);
             int removed = 0;
             foreach (var endPoint in connect.GetEndPoints())
             {

@@ -13,7 +13,7 @@ namespace RedisCache.Tests
     {
         const string Host = "127.0.0.1";
         const string Port = "6390";
-        static readonly IDatabase Redis = ConnectionMultiplexer.Connect(Host + ":" + Port).GetDatabase();
+        static readonly IDatabase Redis = ConnectionMultiplexer.Connect(Host + ":" + Port + ",allowAdmin=true").GetDatabase();
 
         public record Item(string Name, int Count);
 
@@ -138,8 +138,14 @@ namespace RedisCache.Tests
         {
             foreach (var key in new[] { k + "p:1", k + "p:2", k + "other" })
                 await cache.Set(key, 1);
+            var server = Redis.Multiplexer.GetServer(Host + ":" + Port);
+            var clients = server.ClientList().Length;
             Assert.Equal(2, await cache.RemoveByPrefixAsync(k + "p:"));
             Assert.Equal(1, Redis.KeyExists(new RedisKey[] { k + "p:1", k + "p:2", k + "other" }));
+            // The connection it opens for the call is closed again.
+            for (var i = 0; i < 50 && server.ClientList().Length > clients; i++)
+                await Task.Delay(20);
+            Assert.Equal(clients, server.ClientList().Length);
         }
     }
 }
