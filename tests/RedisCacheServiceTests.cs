@@ -139,13 +139,13 @@ namespace RedisCache.Tests
             foreach (var key in new[] { k + "p:1", k + "p:2", k + "other" })
                 await cache.Set(key, 1);
             var server = Redis.Multiplexer.GetServer(Host + ":" + Port);
-            var clients = server.ClientList().Length;
+            var lastClient = server.ClientList().Max(c => c.Id);
             Assert.Equal(2, await cache.RemoveByPrefixAsync(k + "p:"));
             Assert.Equal(1, Redis.KeyExists(new RedisKey[] { k + "p:1", k + "p:2", k + "other" }));
             // The connection it opens for the call is closed again.
-            for (var i = 0; i < 50 && server.ClientList().Length > clients; i++)
+            for (var i = 0; i < 50 && server.ClientList().Any(c => c.Id > lastClient); i++)
                 await Task.Delay(20);
-            Assert.Equal(clients, server.ClientList().Length);
+            Assert.DoesNotContain(server.ClientList(), c => c.Id > lastClient);
         }
     }
 }
