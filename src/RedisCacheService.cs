@@ -19,7 +19,7 @@ namespace GALREVAN.Framework.Cache.Redis
 
         /// <summary>
         /// One semaphore per key, so only callers asking for the same missing key wait on each
-        /// other; entries are never removed from this dictionary.
+        /// other; an entry is removed once its holder releases it.
         /// </summary>
         ConcurrentDictionary<object, SemaphoreSlim> _locks = new ConcurrentDictionary<object, SemaphoreSlim>();
 
@@ -81,6 +81,7 @@ namespace GALREVAN.Framework.Cache.Redis
             finally
             {
                 mylock.Release();
+                _locks.TryRemove(new KeyValuePair<object, SemaphoreSlim>(key, mylock));
             }
 
             return cacheEntry;
