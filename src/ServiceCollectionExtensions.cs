@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Cache.Redis.Configs;
-using System.Collections.Concurrent;
 
 namespace GALREVAN.Framework.Cache.Redis
 {
